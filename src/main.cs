@@ -132,7 +132,7 @@ namespace Quake2Handler
 			// Both permissions are checked before the form opens, so a restricted location gets
 			// one clear message instead of failures on each button.
 			if (System.Security.SecurityManager.IsGranted(new System.Security.Permissions.FileDialogPermission(System.Security.Permissions.FileDialogPermissionAccess.Open)) == false ||
-				System.Security.SecurityManager.IsGranted(new System.Security.Permissions.RegistryPermission(System.Security.Permissions.RegistryPermissionAccess.Write|System.Security.Permissions.RegistryPermissionAccess.Read,@"HKEY_CLASSES_ROOT\quake2")) == false)
+				System.Security.SecurityManager.IsGranted(new System.Security.Permissions.RegistryPermission(System.Security.Permissions.RegistryPermissionAccess.AllAccess,@"HKEY_CLASSES_ROOT\quake2")) == false)
 			{
 				MessageBox.Show("Insufficient .NET permissions to run from this location. Please try downloading and running the executable from the local computer or granting permissions with the 'Trust An Assembly' wizard found in '.NET Framework 1.1 Wizards' under control panel / administrative tools.","Quake2HandlerSetup - Insufficient Permission",MessageBoxButtons.OK,MessageBoxIcon.Exclamation);
 				return;
