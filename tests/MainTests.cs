@@ -18,6 +18,7 @@ namespace Quake2Handler.Tests
 		static readonly string root = Path.Combine(Path.GetTempPath(), "quake2-tests-" + Guid.NewGuid());
 		static readonly string registry = Path.Combine(root, "registry");
 		static readonly string game = Path.Combine(root, "quake 2", "quake2.exe");
+		static readonly string command = String.Format("\"{0}\" +connect \"%1\"", game);
 
 		// Captions of the dialogs in the order they opened, and the window's state at each Capture step.
 		List<string> shown = new List<string>();
@@ -110,7 +111,7 @@ namespace Quake2Handler.Tests
 		static void WriteCommand()
 		{
 			using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"quake2\shell\open\command"))
-				key.SetValue("", String.Format("\"{0}\" +connect \"%1\"", game));
+				key.SetValue("", command);
 		}
 
 		static object Value(string key, string name)
@@ -142,7 +143,7 @@ namespace Quake2Handler.Tests
 			Assert.Equal("URL:Quake2 Protocol", Value("quake2", ""));
 			Assert.Equal("http://en.wikipedia.org/wiki/Quake_II", Value("quake2", "URL Protocol"));
 			Assert.Equal(game + ",0", Value(@"quake2\DefaultIcon", ""));
-			Assert.Equal(String.Format("\"{0}\" +connect \"%1\"", game), Value(@"quake2\shell\open\command", ""));
+			Assert.Equal(command, Value(@"quake2\shell\open\command", ""));
 			Assert.Equal(new string[] { "Select Quake II Executable", "URL Handler Installed" }, shown);
 			Assert.Equal(new string[] { game + " btnRemove" }, states);
 		}
