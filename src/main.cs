@@ -148,7 +148,7 @@ namespace Quake2Handler
 
 			if (regQ2 != null)
 			{
-				String strGame = (String) regQ2.GetValue("");
+				String strGame = (String) regQ2.GetValue("", "");
 
 				// The command value holds "\"<exe>\" +connect \"%1\"", as written by install.
 				// Cutting at the suffix and trimming quotes gives the bare path back, e.g.

@@ -123,9 +123,12 @@ namespace Quake2Handler.Tests
 		public void StartShowsTheCurrentHandler()
 		{
 			Run(Capture);
+			// A command key with no value, as a halted install leaves it, shows an empty path.
+			Registry.ClassesRoot.CreateSubKey(@"quake2\shell\open\command").Close();
+			Run(Capture);
 			WriteCommand();
 			Run(Capture);
-			Assert.Equal(new string[] { "(None) btnBrowse", game + " btnRemove" }, states);
+			Assert.Equal(new string[] { "(None) btnBrowse", " btnRemove", game + " btnRemove" }, states);
 		}
 
 		[Fact]
